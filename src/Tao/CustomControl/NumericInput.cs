@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace Tao.CustomControl
+{
+    /// <summary>
+    /// Numbers versus Decimal input modes.
+    /// </summary>
+    public enum NumericInput { Numbers, Decimal }
+}
