@@ -31,7 +31,7 @@ namespace EasyVideoCompressor
         }
     }
 
-    public static class Tr
+    public static class Translator
     {
         public static string Get(string Key) => EasyVideoCompressor.Loc.LanguageManager.Instance[Key];
 

@@ -123,11 +123,11 @@ namespace NativeInterop {
             var buf = new byte[Math.Max(64, input.Length + 64)];
             var n = op(input, input.Length, buf, buf.Length);
             if (n == -1) throw new LicenseRequiredException();
-            if (n < 0) throw new InvalidDataException(EasyVideoCompressor.Tr.Get(StringTable.GetString6()));
+            if (n < 0) throw new InvalidDataException(EasyVideoCompressor.Translator.Get(StringTable.GetString6()));
             if (n > buf.Length) {
                 buf = new byte[n];
                 n = op(input, input.Length, buf, buf.Length);
-                if (n < 0) throw n == -1 ? (Exception)new LicenseRequiredException() : new InvalidDataException(EasyVideoCompressor.Tr.Get(StringTable.GetString6()));
+                if (n < 0) throw n == -1 ? (Exception)new LicenseRequiredException() : new InvalidDataException(EasyVideoCompressor.Translator.Get(StringTable.GetString6()));
             }
             // Copies only the n bytes written.
             var x = new byte[n];

@@ -8,7 +8,7 @@ using Strings;
 
 namespace EasyVideoCompressor.Licensing {
     public class LicenseRequiredException : Exception {
-        public LicenseRequiredException() : base(Tr.Get(StringTable.GetString7())) { }
+        public LicenseRequiredException() : base(Translator.Get(StringTable.GetString7())) { }
     }
 
     public class LicenseStatus {
@@ -120,8 +120,8 @@ namespace EasyVideoCompressor.Licensing {
         /// returned as is.
         /// </summary>
         static string Localize(string msg) {
-            if (msg.StartsWith(StringTable.GetString20(), StringComparison.OrdinalIgnoreCase)) return Tr.Get(StringTable.GetString21());
-            if (msg.StartsWith(StringTable.GetString22(), StringComparison.OrdinalIgnoreCase)) return Tr.Get(StringTable.GetString23());
+            if (msg.StartsWith(StringTable.GetString20(), StringComparison.OrdinalIgnoreCase)) return Translator.Get(StringTable.GetString21());
+            if (msg.StartsWith(StringTable.GetString22(), StringComparison.OrdinalIgnoreCase)) return Translator.Get(StringTable.GetString23());
             return msg;
         }
 

@@ -169,7 +169,7 @@ namespace EasyVideoCompressor.Views
         private void Buy_Click(object Sender, RoutedEventArgs E)
         {
             // Any failure to open the purchase address is ignored.
-            try { Process.Start(LicenseService.BuyUrl); } catch { }
+            try { Process.Start(new ProcessStartInfo(LicenseService.BuyUrl) { UseShellExecute = true }); } catch { }
         }
 
         private void Close_Click(object Sender, RoutedEventArgs E) => Close();

@@ -1,0 +1,32 @@
+using System.Reflection;
+using System.Windows;
+using EasyVideoCompressor.Licensing;
+using EasyVideoCompressor.Models;
+
+namespace EasyVideoCompressor
+{
+    public partial class App : Application
+    {
+        /// <summary>
+        /// The product name from the assembly's attributes.
+        /// </summary>
+        public static string ProductName { get; } =
+            typeof(App).Assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            // Language and theme come first, so the first window opens with them.
+            AppSettings.Load().Apply();
+            LicenseService.Init();
+            new MainWindow().Show();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            // Set by MainWindow.RestartApp, once the settings that need a restart are saved.
+            if (ThemeManager.RestartOnExit) ThemeManager.StartNewInstance();
+            base.OnExit(e);
+        }
+    }
+}
