@@ -3,6 +3,9 @@ using System.Windows;
 using EasyVideoCompressor.Licensing;
 using EasyVideoCompressor.Models;
 
+// Default styles of this assembly's controls (SettingsRow) are in Themes/Generic.xaml.
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+
 namespace EasyVideoCompressor
 {
     public partial class App : Application

@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Windows;
+using Microsoft.Win32;
 using EasyVideoCompressor.Licensing;
 using EasyVideoCompressor.Models;
 using EasyVideoCompressor.Views;
@@ -12,9 +18,22 @@ namespace EasyVideoCompressor
     /// </summary>
     public partial class MainWindow : AppWindow
     {
+        private readonly ObservableCollection<FileItem> _files = new ObservableCollection<FileItem>();
+        /// <summary>
+        /// The config the next Start saves: a copy of the chosen preset, or an imported file.
+        /// </summary>
+        private VideoConfig _config = new VideoConfig();
+        /// <summary>
+        /// The running batch, or null; while it is set, Start acts as Cancel.
+        /// </summary>
+        private EvcVideoRunner _runner;
+
         public MainWindow()
         {
             InitializeComponent();
+            ListFiles.ItemsSource = _files;
+            ComboPreset.ItemsSource = Presets.BuiltIn();
+            ComboPreset.SelectedIndex = 0;
             UpdateTitle();
             // Activation and reset both raise Changed; the trial text in the title follows them.
             LicenseService.Changed += UpdateTitle;
@@ -39,6 +58,182 @@ namespace EasyVideoCompressor
             // window, and closing it would end the application.
             if (LicenseService.ShouldNagUnregistered) RegisterWindow.ShowDialogFor(this);
         }
+
+        // ---- Files ----
+
+        private void Add_Click(object Sender, RoutedEventArgs E)
+        {
+            var Dialog = new OpenFileDialog { Multiselect = true };
+            if (Dialog.ShowDialog(this) != true) return;
+            foreach (string Path in Dialog.FileNames) AddFile(Path);
+        }
+
+        /// <summary>
+        /// Adds a row and probes it; a file that fails stays in the list, marked failed.
+        /// </summary>
+        private async void AddFile(string Path)
+        {
+            var Item = new FileItem(Path);
+            _files.Add(Item);
+            try
+            {
+                Item.Media = await FFmpegTools.ProbeAsync(Path);
+                Item.Info = MediaText(Item.Media);
+            }
+            catch (Exception Ex)
+            {
+                Item.State = FileState.Failed;
+                Item.StatusTip = Ex.Message;
+            }
+        }
+
+        private static string MediaText(MediaInfo Media) =>
+            $"{Media.DisplayWidth}x{Media.DisplayHeight} · {DisplayFormat.Time(Media.Duration)} · {DisplayFormat.Size(Media.Size)}";
+
+        private void Remove_Click(object Sender, RoutedEventArgs E)
+        {
+            foreach (var Item in ListFiles.SelectedItems.Cast<FileItem>().ToList()) _files.Remove(Item);
+        }
+
+        // ---- Options ----
+
+        private void Preset_SelectionChanged(object Sender, System.Windows.Controls.SelectionChangedEventArgs E)
+        {
+            if (ComboPreset.SelectedItem is Preset P) _config = P.Config.Clone();
+        }
+
+        private void Browse_Click(object Sender, RoutedEventArgs E)
+        {
+            var Dialog = new OpenFolderDialog();
+            if (Dialog.ShowDialog(this) == true) TxtOutput.Text = Dialog.FolderName;
+        }
+
+        private void Import_Click(object Sender, RoutedEventArgs E)
+        {
+            var Dialog = new OpenFileDialog();
+            if (Dialog.ShowDialog(this) != true) return;
+            try
+            {
+                var Loaded = VideoConfig.Load(Dialog.FileName);
+                // The imported config is no longer any preset.
+                ComboPreset.SelectedIndex = -1;
+                _config = Loaded;
+            }
+            catch (Exception Ex)
+            {
+                Msg.Error(this, Ex.Message);
+            }
+        }
+
+        // ---- Run ----
+
+        private async void Start_Click(object Sender, RoutedEventArgs E)
+        {
+            if (_runner != null)
+            {
+                _runner.Cancel();
+                return;
+            }
+            if (!EvcVideoRunner.IsAvailable)
+            {
+                Msg.Error(this, Translator.Get("ErrNoEvcVideo"));
+                return;
+            }
+            if (LicenseService.IsTrialExpired)
+            {
+                RegisterWindow.ShowDialogFor(this);
+                if (!LicenseService.IsRegistered) return;
+            }
+            // Rows that could not be probed are left out; an event's Id is the row's line here.
+            List<FileItem> Items = _files.Where(F => F.Media != null).ToList();
+            if (Items.Count == 0) return;
+
+            string ConfigPath = Path.Combine(AppPaths.TempDir, "run.evc");
+            try
+            {
+                _config.Save(ConfigPath);
+            }
+            catch (LicenseRequiredException Ex)
+            {
+                Msg.Error(this, Ex.Message);
+                RegisterWindow.ShowDialogFor(this);
+                return;
+            }
+            string ListPath = Path.Combine(AppPaths.TempDir, "run-inputs.txt");
+            EvcVideoRunner.WriteInputList(ListPath, Items.Select(F => (F.Path, (string)null)));
+
+            foreach (var Item in Items)
+            {
+                Item.State = FileState.Waiting;
+                Item.Progress = 0;
+                Item.StatusTip = null;
+            }
+            var Runner = new EvcVideoRunner();
+            // Both events come from pool threads.
+            Runner.EventReceived += Evt => Dispatcher.BeginInvoke(new Action(() => OnRunEvent(Runner, Items, Evt)));
+            Runner.LogLine += Line => Trace.WriteLine(Line);
+            SetRunning(Runner);
+            try
+            {
+                await Runner.RunAsync(EvcVideoRunner.BuildArguments(ConfigPath, ListPath, TxtOutput.Text.Trim()));
+            }
+            catch (Exception Ex)
+            {
+                Msg.Error(this, Ex.Message);
+            }
+            finally
+            {
+                SetRunning(null);
+            }
+        }
+
+        private void OnRunEvent(EvcVideoRunner Runner, List<FileItem> Items, RunEvent Evt)
+        {
+            FileItem Item = Evt.Id >= 0 && Evt.Id < Items.Count ? Items[Evt.Id] : null;
+            if (Item == null && Evt.Event != "summary") return;
+            switch (Evt.Event)
+            {
+                case "start":
+                    Item.State = FileState.Processing;
+                    break;
+                case "progress":
+                    Item.Progress = Evt.Fraction;
+                    if (Evt.Overall.HasValue) BarOverall.Value = Evt.Overall.Value;
+                    break;
+                case "done":
+                    Item.State = FileState.Done;
+                    Item.OutputPath = Evt.Output;
+                    Item.OutputBytes = Evt.Bytes;
+                    Item.Info = MediaText(Item.Media) + " → " + DisplayFormat.Size(Evt.Bytes);
+                    break;
+                case "skipped":
+                    Item.State = FileState.Skipped;
+                    Item.StatusTip = Evt.Reason;
+                    break;
+                case "failed":
+                    Item.State = FileState.Failed;
+                    Item.StatusTip = Evt.Message;
+                    break;
+                case "summary":
+                    BarOverall.Value = BarOverall.Maximum;
+                    if (!Runner.CancelRequested)
+                        Msg.Info(this, Translator.Format("RunSummary", Evt.Ok, Evt.Failed, Evt.Skipped));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// While a batch runs, Start becomes Cancel and the list and options are locked.
+        /// </summary>
+        private void SetRunning(EvcVideoRunner Runner)
+        {
+            _runner = Runner;
+            BtnStart.Content = Translator.Get(Runner != null ? "Cancel" : "MainStart");
+            ListFiles.IsEnabled = PanelFileButtons.IsEnabled = PanelOptions.IsEnabled = Runner == null;
+            if (Runner != null) BarOverall.Value = 0;
+        }
+
+        // ---- Settings and registration ----
 
         private void Settings_Click(object Sender, RoutedEventArgs E) => SettingsWindow.ShowDialogFor(this);
 
