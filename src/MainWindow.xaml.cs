@@ -4,7 +4,9 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using EasyVideoCompressor.Licensing;
 using EasyVideoCompressor.Models;
@@ -27,11 +29,20 @@ namespace EasyVideoCompressor
         /// The running batch, or null; while it is set, Start acts as Cancel.
         /// </summary>
         private EvcVideoRunner _runner;
+        /// <summary>
+        /// Bumped on every preview request; a frame whose number is no longer current is dropped.
+        /// </summary>
+        private int _frameVersion;
 
         public MainWindow()
         {
             InitializeComponent();
             ListFiles.ItemsSource = _files;
+            ComboAspectMode.ItemsSource = new[]
+            {
+                new Choice(Translator.Get("AspectCrop"), "crop"),
+                new Choice(Translator.Get("AspectBlur"), "blur")
+            };
             ComboPreset.ItemsSource = Presets.BuiltIn();
             ComboPreset.SelectedIndex = 0;
             UpdateTitle();
@@ -71,10 +82,10 @@ namespace EasyVideoCompressor
         /// <summary>
         /// Adds a row and probes it; a file that fails stays in the list, marked failed.
         /// </summary>
-        private async void AddFile(string Path)
+        private async void AddFile(string Path, int Index = -1)
         {
             var Item = new FileItem(Path);
-            _files.Add(Item);
+            _files.Insert(Index < 0 ? _files.Count : Index, Item);
             try
             {
                 Item.Media = await FFmpegTools.ProbeAsync(Path);
@@ -95,11 +106,116 @@ namespace EasyVideoCompressor
             foreach (var Item in ListFiles.SelectedItems.Cast<FileItem>().ToList()) _files.Remove(Item);
         }
 
+        /// <summary>
+        /// Opens the selected rows that have Media in the editor, in list order; its result
+        /// replaces the sources it used, at the place of the first of them.
+        /// </summary>
+        private void Edit_Click(object Sender, RoutedEventArgs E)
+        {
+            var Items = _files.Where(F => F.Media != null && ListFiles.SelectedItems.Contains(F)).ToList();
+            if (Items.Count == 0) return;
+            var Editor = VideoEditorWindow.ShowFor(this, Items);
+            if (Editor == null) return;
+            int Index = Editor.UsedSources.Select(F => _files.IndexOf(F)).Where(I => I >= 0).DefaultIfEmpty(_files.Count).Min();
+            foreach (var Used in Editor.UsedSources) _files.Remove(Used);
+            AddFile(Editor.ResultPath, Index);
+        }
+
+        // ---- Preview ----
+
+        private void ListFiles_SelectionChanged(object Sender, System.Windows.Controls.SelectionChangedEventArgs E)
+        {
+            _ = ShowFrameAsync(ListFiles.SelectedItem as FileItem);
+        }
+
+        /// <summary>
+        /// A frame of the row in the crop preview, loaded as VideoEditorWindow loads its frames.
+        /// </summary>
+        private async Task ShowFrameAsync(FileItem Item)
+        {
+            var Version = ++_frameVersion;
+            if (Item?.Media == null)
+            {
+                Preview.Source = null;
+                return;
+            }
+            var Jpg = Path.Combine(AppPaths.TempDir, "preview_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".jpg");
+            try
+            {
+                if (!await FFmpegTools.GrabFrameAsync(Item.Path, Item.Media.Duration / 2, Jpg) || Version != _frameVersion)
+                {
+                    return;
+                }
+                var Img = new BitmapImage();
+                Img.BeginInit();
+                Img.CacheOption = BitmapCacheOption.OnLoad; // the file is deleted below
+                Img.UriSource = new Uri(Jpg);
+                Img.EndInit();
+                Img.Freeze();
+                Preview.Source = Img;
+            }
+            catch
+            {
+                // Without a frame the preview keeps the last one.
+            }
+            finally
+            {
+                try { File.Delete(Jpg); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// Shows the current config's Aspect section in the preview and the mode choice.
+        /// </summary>
+        private void RefreshPreview()
+        {
+            AspectSection Aspect = _config.Aspect;
+            Preview.Ratio = Aspect.Enabled ? ParseRatio(Aspect.Ratio) : 0;
+            Preview.Mode = Aspect.Mode;
+            Preview.AnchorX = Aspect.AnchorX;
+            Preview.AnchorY = Aspect.AnchorY;
+            Preview.Region = Aspect.Region == null ? Rect.Empty : new Rect(Aspect.Region.X, Aspect.Region.Y, Aspect.Region.W, Aspect.Region.H);
+            ComboAspectMode.SelectedValue = Aspect.Mode;
+            ComboAspectMode.IsEnabled = Aspect.Enabled;
+        }
+
+        /// <summary>"9:16" gives 9/16; anything else 0, which shows no cut-out.</summary>
+        private static double ParseRatio(string Ratio)
+        {
+            var Parts = (Ratio ?? "").Split(':');
+            var Inv = System.Globalization.CultureInfo.InvariantCulture;
+            return Parts.Length == 2 && double.TryParse(Parts[0], System.Globalization.NumberStyles.Float, Inv, out double W)
+                && double.TryParse(Parts[1], System.Globalization.NumberStyles.Float, Inv, out double H) && W > 0 && H > 0 ? W / H : 0;
+        }
+
+        private void Preview_AnchorChanged(object Sender, EventArgs E)
+        {
+            _config.Aspect.AnchorX = Preview.AnchorX;
+            _config.Aspect.AnchorY = Preview.AnchorY;
+        }
+
+        private void Preview_RegionChanged(object Sender, EventArgs E)
+        {
+            Rect R = Preview.Region;
+            _config.Aspect.Region = R.IsEmpty ? null : new RegionRect { X = R.X, Y = R.Y, W = R.Width, H = R.Height };
+        }
+
+        private void ResetRegion_Click(object Sender, RoutedEventArgs E) => Preview.ResetRegion();
+
         // ---- Options ----
 
         private void Preset_SelectionChanged(object Sender, System.Windows.Controls.SelectionChangedEventArgs E)
         {
-            if (ComboPreset.SelectedItem is Preset P) _config = P.Config.Clone();
+            if (ComboPreset.SelectedItem is not Preset P) return;
+            _config = P.Config.Clone();
+            RefreshPreview();
+        }
+
+        private void AspectMode_SelectionChanged(object Sender, System.Windows.Controls.SelectionChangedEventArgs E)
+        {
+            if (ComboAspectMode.SelectedValue is not string Mode) return;
+            _config.Aspect.Mode = Mode;
+            Preview.Mode = Mode;
         }
 
         private void Browse_Click(object Sender, RoutedEventArgs E)
@@ -118,6 +234,7 @@ namespace EasyVideoCompressor
                 // The imported config is no longer any preset.
                 ComboPreset.SelectedIndex = -1;
                 _config = Loaded;
+                RefreshPreview();
             }
             catch (Exception Ex)
             {
