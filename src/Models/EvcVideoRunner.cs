@@ -164,6 +164,11 @@ namespace EasyVideoCompressor.Models
                 {
                     ExitCode = -1;
                 }
+                // The exited process is released with its handles and pipes; Cancel then finds no
+                // process and returns, as it did for one that had exited.
+                Process Done = _process;
+                _process = null;
+                Done.Dispose();
                 tcs.TrySetResult(ExitCode);
             };
             // Handlers are attached before Start and reading begins right after it, so no output

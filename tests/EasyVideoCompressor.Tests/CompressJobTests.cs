@@ -11,8 +11,11 @@ namespace EasyVideoCompressor.Tests
 {
     /// <summary>
     /// The compress run as MainWindow.Start joins it, behind the licence check: a plain JSON
-    /// config, since the protected save needs the licensing library.
+    /// config, since the protected save needs the licensing library. Run alone, so that the pipe
+    /// count below sees only its own runs.
     /// </summary>
+    [CollectionDefinition(nameof(CompressJobTests), DisableParallelization = true)]
+    [Collection(nameof(CompressJobTests))]
     public class CompressJobTests
     {
         private static (EvcVideoRunner, Task<int>, List<RunEvent>) Start(VideoConfig Config, string OutDir, params string[] Inputs)
@@ -74,6 +77,19 @@ namespace EasyVideoCompressor.Tests
             Assert.Equal(Path.Combine(TestMedia.Dir, "beside (2).mp4"), Output);
             Assert.Equal(Before, new FileInfo(Source).Length);
             File.Delete(Output);
+        }
+
+        [Fact]
+        public async Task EachRunReleasesItsPipes()
+        {
+            string Source = TestMedia.Video("small.mp4", 320, 180, 25, Audio: false);
+            string OutDir = Path.Combine(TestMedia.Dir, "out-" + Guid.NewGuid().ToString("N"));
+            static int OpenPipes() => Directory.GetFiles("/proc/self/fd").Count(F => new FileInfo(F).LinkTarget?.StartsWith("pipe:") == true);
+
+            await Start(new VideoConfig(), OutDir, Source).Item2;
+            int Before = OpenPipes();
+            await Start(new VideoConfig(), OutDir, Source).Item2;
+            Assert.Equal(Before, OpenPipes());
         }
 
         [Fact]
