@@ -22,11 +22,11 @@ namespace EasyVideoCompressor.Views
             TxtMessage.Text = message ?? "";
             TxtMessage.Margin = string.IsNullOrEmpty(title) ? new Thickness(0) : new Thickness(0, 8, 0, 0);
 
-            Button1.Content = primary;
+            BtnPrimary.Content = primary;
             // A null secondary gives a single-button dialog. Otherwise that button also acts as
             // Cancel, so Esc closes the dialog with Accepted left false.
-            if (secondary == null) Button2.Visibility = Visibility.Collapsed;
-            else { Button2.Content = secondary; Button2.IsCancel = true; }
+            if (secondary == null) BtnSecondary.Visibility = Visibility.Collapsed;
+            else { BtnSecondary.Content = secondary; BtnSecondary.IsCancel = true; }
 
             // 種別ごとの色と記号
             string soft, strong; object geom;
@@ -45,8 +45,8 @@ namespace EasyVideoCompressor.Views
         /// <summary>
         /// Only the primary button sets Accepted. Closing by any other route leaves it false.
         /// </summary>
-        private void Button1_Click(object sender, RoutedEventArgs e) { Accepted = true; Close(); }
-        private void Button2_Click(object sender, RoutedEventArgs e) { Close(); }
+        private void Primary_Click(object sender, RoutedEventArgs e) { Accepted = true; Close(); }
+        private void Secondary_Click(object sender, RoutedEventArgs e) { Close(); }
 
         internal static bool ShowCore(Window owner, string message, string title, string primary, string secondary, MessageKind kind)
         {
