@@ -45,12 +45,12 @@ namespace EasyVideoCompressor.Views
                 double pos = 0;
                 // Sorted sweep where pos is the end of everything cut so far. Cuts [2,4] and [3,6]
                 // in a 10 s clip keep (0,2) and (6,10), 6 s in total.
-                foreach (var RC in Cuts.OrderBy(C => C.Start))
+                foreach (var Cut in Cuts.OrderBy(C => C.Start))
                 {
                     // Gaps of 0.05 s or less are dropped as slivers.
-                    if (RC.Start - pos > 0.05) kept.Add((pos, RC.Start));
+                    if (Cut.Start - pos > 0.05) kept.Add((pos, Cut.Start));
                     // Max stops a cut nested inside an earlier one from moving pos back.
-                    pos = Math.Max(pos, RC.End);
+                    pos = Math.Max(pos, Cut.End);
                 }
                 if (Duration - pos > 0.05) kept.Add((pos, Duration));
                 return kept;

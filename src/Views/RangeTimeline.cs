@@ -154,17 +154,17 @@ namespace EasyVideoCompressor.Views
                 }
             }
 
-            var StartBrush = IsEnabled ? Accent : Border;
+            var SelectionBrush = IsEnabled ? Accent : Border;
             double SelStart = TimeToX(SelectionStart), SelEnd = TimeToX(SelectionEnd);
             var Selection = new Rect(SelStart, Top, Math.Max(0, SelEnd - SelStart), Height);
             Dc.DrawRectangle(AccentSoft, null, Selection);
-            Dc.DrawRectangle(StartBrush, null, new Rect(SelStart, Top, Selection.Width, 2));
-            Dc.DrawRectangle(StartBrush, null, new Rect(SelStart, Top + Height - 2, Selection.Width, 2));
+            Dc.DrawRectangle(SelectionBrush, null, new Rect(SelStart, Top, Selection.Width, 2));
+            Dc.DrawRectangle(SelectionBrush, null, new Rect(SelStart, Top + Height - 2, Selection.Width, 2));
 
             // Handles sit outside the selection, left of the start and right of the end, so they
             // never cover the selected span.
-            DrawHandle(Dc, new Rect(SelStart - HandleWidth, Top, HandleWidth, Height), StartBrush, true);
-            DrawHandle(Dc, new Rect(SelEnd, Top, HandleWidth, Height), StartBrush, false);
+            DrawHandle(Dc, new Rect(SelStart - HandleWidth, Top, HandleWidth, Height), SelectionBrush, true);
+            DrawHandle(Dc, new Rect(SelEnd, Top, HandleWidth, Height), SelectionBrush, false);
 
             double PosX = Math.Round(TimeToX(Position)) + 0.5;
             var PosPen = new Pen(TextBrush, 2);

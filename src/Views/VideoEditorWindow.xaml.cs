@@ -454,7 +454,7 @@ public partial class VideoEditorWindow : AppWindow
         {
             // concat with a=1 needs an audio pad for every segment, so clips without audio get
             // generated silence of the segment's length.
-            var anyAudio = _clips[i].Source.Media.AudioCodec != null;
+            var hasAudio = _clips[i].Source.Media.AudioCodec != null;
             foreach (var (s, en) in _clips[i].Kept)
             {
                 // Segment numbers run across all clips and name the [vN][aN] pads.
@@ -465,7 +465,7 @@ public partial class VideoEditorWindow : AppWindow
                     // 缩放到统一画布。
                     .Append($"scale={w}:{h}:force_original_aspect_ratio=decrease,pad={w}:{h}:(ow-iw)/2:(oh-ih)/2,setsar=1,")
                     .Append($"fps={Inv(fps)},format=yuv420p[v{idx}];\n");
-                if (anyAudio)
+                if (hasAudio)
                 {
                     body.Append($"[{i}:a]atrim=start={Inv(s)}:end={Inv(en)},asetpts=PTS-STARTPTS,")
                         .Append($"aresample=48000,aformat=sample_rates=48000:channel_layouts=stereo[a{idx}];\n");
@@ -597,7 +597,7 @@ public partial class VideoEditorWindow : AppWindow
             }
             LastError = last;
             // Blank stderr is treated as a cancel and shows no dialog.
-            if (!_cancelled(last))
+            if (!IsCancelled(last))
             {
                 // Only the last 600 characters of the error text are shown.
                 Msg.Error(this, Translator.Format("EditorFailed", last.Length > 600 ? last.Substring(last.Length - 600) : last));
@@ -613,7 +613,7 @@ public partial class VideoEditorWindow : AppWindow
     }
 
     /// <summary>Kill之后错误输出为空，拿这个区分“中断”和“真的失败”。</summary>
-    private static bool _cancelled(string stderr)
+    private static bool IsCancelled(string stderr)
     {
         return string.IsNullOrWhiteSpace(stderr);
     }
