@@ -37,7 +37,7 @@ namespace EasyVideoCompressor.Loc
             _current = Load(cur);
             // A missing or unparsable file loads as an empty object, so Count == 0 means the exact
             // culture pack failed. It then drops to zh-CN or en.
-            if ((_current.Count == 0))
+            if (_current.Count == 0)
                 _current = Load(System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh" ? "zh-CN" : "en");
         }
 

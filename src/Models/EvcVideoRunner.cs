@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using System.Windows;
-using EasyVideoCompressor.Models;
 
 
 namespace EasyVideoCompressor.Models
@@ -179,7 +177,7 @@ namespace EasyVideoCompressor.Models
             return tcs.Task;
         }
 
-        private static Models.RunEvent Parse(string Line)
+        private static RunEvent Parse(string Line)
         {
             // Only lines whose first character is "{" are tried. A leading space makes the line a
             // log line.
@@ -192,7 +190,7 @@ namespace EasyVideoCompressor.Models
                 Newtonsoft.Json.Linq.JObject Jo = Newtonsoft.Json.Linq.JObject.Parse(Line);
                 // Absent numeric fields read as 0. EtaSeconds and Overall are the exception: they
                 // stay null when missing, so "unknown" differs from zero.
-                Models.RunEvent Evt = new Models.RunEvent
+                RunEvent Evt = new RunEvent
                 {
                     Event = (string)Jo["event"],
                     Id = (int?)Jo["id"] ?? 0,

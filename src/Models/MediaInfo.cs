@@ -53,8 +53,7 @@ namespace EasyVideoCompressor.Models
                 // Waits on a pool thread so the caller's thread stays free.
                 await Task.Run(() => p.WaitForExit());
                 await error;
-                int Code = p.ExitCode;
-                return (Code, await output);
+                return (p.ExitCode, await output);
             }
         }
 

@@ -15,7 +15,7 @@ namespace EasyVideoCompressor.Models
     /// </summary>
     public class ConcatSection
     {
-        [Newtonsoft.Json.JsonExtensionData] public System.Collections.Generic.IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
+        [Newtonsoft.Json.JsonExtensionData] public IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
         public bool Enabled { get; set; }
         public List<ConcatClip> Clips { get; set; } = new List<ConcatClip>();
         /// <summary>
@@ -38,7 +38,7 @@ namespace EasyVideoCompressor.Models
 
     public class WatermarkSection
     {
-        [Newtonsoft.Json.JsonExtensionData] public System.Collections.Generic.IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
+        [Newtonsoft.Json.JsonExtensionData] public IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
         /// <summary>
         /// Margin is a fraction (0.03 means 3%), not pixels.
         /// </summary>
@@ -49,7 +49,7 @@ namespace EasyVideoCompressor.Models
 
     public class ImageWatermark
     {
-        [Newtonsoft.Json.JsonExtensionData] public System.Collections.Generic.IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
+        [Newtonsoft.Json.JsonExtensionData] public IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
         public bool Enabled { get; set; }
         public string File { get; set; }
         public string Data { get; set; }
@@ -63,7 +63,7 @@ namespace EasyVideoCompressor.Models
 
     public class TextWatermark
     {
-        [Newtonsoft.Json.JsonExtensionData] public System.Collections.Generic.IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
+        [Newtonsoft.Json.JsonExtensionData] public IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
         public bool Enabled { get; set; }
         public string Text { get; set; } = "";
         public string FontFamily { get; set; } = "Noto Sans CJK SC";
@@ -85,7 +85,7 @@ namespace EasyVideoCompressor.Models
 
     public class CoverSection
     {
-        [Newtonsoft.Json.JsonExtensionData] public System.Collections.Generic.IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
+        [Newtonsoft.Json.JsonExtensionData] public IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
         public bool Enabled { get; set; }
         /// <summary>
         /// At holds either a number as an invariant-culture string or "auto". The converter
@@ -127,7 +127,7 @@ namespace EasyVideoCompressor.Models
 
     public class OutputSection
     {
-        [Newtonsoft.Json.JsonExtensionData] public System.Collections.Generic.IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
+        [Newtonsoft.Json.JsonExtensionData] public IDictionary<string, Newtonsoft.Json.Linq.JToken> Extra { get; set; }
         /// <summary>
         /// "{name}" is a placeholder in the output name pattern.
         /// </summary>

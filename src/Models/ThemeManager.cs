@@ -111,8 +111,8 @@ namespace EasyVideoCompressor.Models
             try
             {
                 // Skip(1) drops the executable path.
-                System.Collections.Generic.List<string> Args = Environment.GetCommandLineArgs().Skip(1).ToList();
-                System.Collections.Generic.List<string> Cleaned = new System.Collections.Generic.List<string>();
+                List<string> Args = Environment.GetCommandLineArgs().Skip(1).ToList();
+                List<string> Cleaned = new List<string>();
                 for (int I = 0; I < Args.Count; I++)
                 {
                     // The flag name is the part before any "=", compared case-insensitively, so
@@ -135,9 +135,9 @@ namespace EasyVideoCompressor.Models
                 }
                 // Any earlier --restart was removed above, so it appears exactly once.
                 Cleaned.Add("--restart");
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                Process.Start(new ProcessStartInfo
                 {
-                    FileName = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName,
+                    FileName = Process.GetCurrentProcess().MainModule.FileName,
                     Arguments = string.Join(" ", Cleaned.Select(Quote)),
                     UseShellExecute = false
                 });

@@ -87,7 +87,7 @@ namespace EasyVideoCompressor.Models
             {
                 raw = LicenseService.DecryptConfig(raw);
             }
-            string text = System.Text.Encoding.UTF8.GetString(raw).TrimStart('\uFEFF');
+            string text = Encoding.UTF8.GetString(raw).TrimStart('\uFEFF');
             // Parsed once as a JObject to check format and version before the typed
             // deserialization.
             JObject Root = JObject.Parse(text);
