@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.IO;
 using System.Reflection;
-using EasyVideoCompressor.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

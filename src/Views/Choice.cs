@@ -1,5 +1,3 @@
-using System.Windows.Controls;
-
 namespace EasyVideoCompressor.Views
 {
     // Auswahlpaar für Dropdown-Felder: Text + interner Wert.

@@ -1,10 +1,7 @@
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Controls;
 using EasyVideoCompressor.Models;
 using Tao.CustomControl;
-using Tao.Mvvm;
 
 namespace EasyVideoCompressor.Views
 {
