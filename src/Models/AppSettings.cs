@@ -15,7 +15,7 @@ public class AppSettings
     /// Fields missing from the file keep these defaults.
     /// </summary>
     public string Language { get; set; } = DefaultLanguage;
-    public string Theme { get; set; } = "Default";
+    public string Theme { get; set; } = ThemeManager.Default;
 
     public const string LanguageAuto = "auto";
     public const string DefaultLanguage = "zh-CN";

@@ -35,7 +35,7 @@ namespace EasyVideoCompressor.Models
         /// <summary>
         /// Load treats a file without "version" as version 1.
         /// </summary>
-        public int Version { get; set; } = 1;
+        public int Version { get; set; } = CurrentVersion;
         public string Name { get; set; } = "";
 
         public VideoSection Video { get; set; } = new VideoSection();

@@ -20,14 +20,14 @@ namespace EasyVideoCompressor.Views
             if (new[] { LangAuto, LangZh, LangEn }.All(R => !R.IsChecked.GetValueOrDefault()))
                 LangAuto.IsChecked = true;
             // If the current theme is neither name, both stay unchecked and OK saves Default.
-            ThemeDefault.IsChecked = ThemeManager.Current == "Default";
-            ThemeClaude.IsChecked = ThemeManager.Current == "Claude";
+            ThemeDefault.IsChecked = ThemeManager.Current == ThemeManager.Default;
+            ThemeClaude.IsChecked = ThemeManager.Current == ThemeManager.Claude;
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
-            var lang = (new[] { LangAuto, LangZh, LangEn }.FirstOrDefault(R => R.IsChecked.GetValueOrDefault())?.Tag as string) ?? "auto";
-            var theme = ThemeClaude.IsChecked.GetValueOrDefault() ? "Claude" : "Default";
+            var lang = (new[] { LangAuto, LangZh, LangEn }.FirstOrDefault(R => R.IsChecked.GetValueOrDefault())?.Tag as string) ?? AppSettings.LanguageAuto;
+            var theme = ThemeClaude.IsChecked.GetValueOrDefault() ? ThemeManager.Claude : ThemeManager.Default;
 
             var langChanged = lang != _settings.Language;
             // Theme change is judged against the running theme, not the saved setting.
