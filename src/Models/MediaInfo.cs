@@ -60,13 +60,13 @@ namespace EasyVideoCompressor.Models
         /// <summary>
         /// Always wraps the value in double quotes and escapes inner quotes as \".
         /// </summary>
-        private static string Q(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
+        private static string QuoteArgument(string s) { return "\"" + s.Replace("\"", "\\\"") + "\""; }
 
         /// <summary>Distills ffprobe JSON into MediaInfo; throws on unreadable/corrupt input.</summary>
         public static async Task<MediaInfo> ProbeAsync(string file)
         {
             (int code, string json) = await RunAsync(AppPaths.FFprobeExe,
-                "-v error -print_format json -show_format -show_streams " + Q(file));
+                "-v error -print_format json -show_format -show_streams " + QuoteArgument(file));
             // Any nonzero ffprobe exit is reported as a corrupt file.
             if (code != 0)
             {
@@ -160,7 +160,7 @@ namespace EasyVideoCompressor.Models
                 // min(width,iw) never upscales, and -2 keeps the aspect with an even height.
                 string Args = string.Format(CultureInfo.InvariantCulture,
                     "-hide_banner -v error -y -ss {0:0.###} -i {1} -frames:v 1 -vf \"scale='min({2},iw)':-2\" -q:v 3 {3}",
-                    seconds, Q(file), width, Q(jpgPath));
+                    seconds, QuoteArgument(file), width, QuoteArgument(jpgPath));
                 (int code, _) = await RunAsync(AppPaths.FFmpegExe, Args);
                 return code == 0 && File.Exists(jpgPath);
             }
